@@ -43,6 +43,33 @@ namespace JalviLia {
             }
         }
 
+        public static void Start() {
+            if (started)
+                return;
+            started = true;
+
+            render = FilterCore.MyHost.Render;
+            hudregion = getTR(20, 20, 420, 180);
+            drawregion = getTR(0, 0, TRWidth(hudregion), TRHeight(hudregion));
+            hud = render.CreateHUD(ref hudregion);
+            Draw();
+            hud.Enabled = ivisible;
+
+            CoreManager.Current.WindowMessage += new EventHandler<WindowMessageEventArgs>(Current_WindowMessage);
+            render.DeviceLost += render_DeviceLost;
+        }
+
+        public static void Stop() {
+            if (!started)
+                return;
+            started = false;
+
+            CoreManager.Current.WindowMessage -= new EventHandler<WindowMessageEventArgs>(Current_WindowMessage);
+            render.DeviceLost -= render_DeviceLost;
+            render.RemoveHUD(hud);
+            hud = null;
+        }
+
         private static void Current_WindowMessage(object sender, WindowMessageEventArgs e) {
             try {
                 if (!ivisible)
