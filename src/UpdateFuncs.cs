@@ -32,9 +32,14 @@ namespace JalviLia
         //Where Decal registers each kind, in eItemType order.
         static readonly string[] ItemTypeKeys = { "Plugins", "LootPlugins", "Services", "NetworkFilters" };
 
+        static string KindKey(eItemType t)
+        {
+            return "SOFTWARE\\Decal\\" + ItemTypeKeys[(int)t];
+        }
+
         static string RegistrationKey(eItemType t, Guid g)
         {
-            return "SOFTWARE\\Decal\\" + ItemTypeKeys[(int)t] + "\\" + g.ToString("B").ToUpper();
+            return KindKey(t) + "\\" + g.ToString("B").ToUpper();
         }
 
         static void Log(string s, Color c)
@@ -116,7 +121,7 @@ namespace JalviLia
             List<InstalledComponent> ret = new List<InstalledComponent>();
             foreach (eItemType t in Enum.GetValues(typeof(eItemType)))
             {
-                using (RegistryKey k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Decal\\" + ItemTypeKeys[(int)t]))
+                using (RegistryKey k = Registry.LocalMachine.OpenSubKey(KindKey(t)))
                 {
                     if (k == null) continue;
                     foreach (string n in k.GetSubKeyNames())

@@ -4,11 +4,9 @@ using Decal.Adapter.Wrappers;
 
 namespace Decal.Adapter
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public class FriendlyNameAttribute : Attribute
     {
-        public FriendlyNameAttribute(string name) { Name = name; }
-        public string Name { get; private set; }
+        public FriendlyNameAttribute(string name) { }
     }
 
     public abstract class FilterBase

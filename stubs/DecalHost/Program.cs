@@ -65,8 +65,6 @@ namespace DecalHost
             }
             else if (c.Length == 1 && c[0] == "lost")
                 render.LoseDevice();
-            else if (c.Length > 0)
-                Console.WriteLine("Commands: msg HEXTYPE, click X Y, lost, quit");
         }
     }
 }
