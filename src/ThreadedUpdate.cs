@@ -16,15 +16,14 @@ namespace JalviLia
         public static void Start(IntPtr pMYHWND)
         {
             MYHWND = pMYHWND;
+            statusmessagequeue.Clear();
+            UpdateFuncs.LogMessage += new UpdateFuncs.delStringColor(AddLogMsg);
             updatethread = new Thread(new ThreadStart(UpdateThreadEntry));
             updatethread.Start();
-            statusmessagequeue.Clear();
             updatetimer = new System.Windows.Forms.Timer();
             updatetimer.Tick += new EventHandler(updatetimer_Tick);
             updatetimer.Interval = 300;
             updatetimer.Start();
-
-            UpdateFuncs.LogMessage += new UpdateFuncs.delStringColor(AddLogMsg);
         }
 
         static void AddLogMsg(string a, System.Drawing.Color c)
@@ -39,7 +38,7 @@ namespace JalviLia
                 updatetimer.Dispose();
                 updatetimer = null;
             }
-            if (updatethread.ThreadState == ThreadState.Running)
+            if (updatethread.IsAlive)
             {
                 lock (UpdateFuncs.CanExitLock)
                 {
@@ -91,12 +90,20 @@ namespace JalviLia
                 {
                     if (i.Key != new Guid("{DBAC9286-B38D-4570-961F-D4D9349AE3D4}")) continue;
 
-                    UpdateFuncs.InstalledComponentInfo iinfo = UpdateFuncs.GetInstalledComponentInfo(i.Key, i.Value.IType);
-                    if(iinfo.Installed && iinfo.CurrentVersion >= i.Value.Version) 
-                        continue;
+                    try
+                    {
+                        UpdateFuncs.InstalledComponentInfo iinfo = UpdateFuncs.GetInstalledComponentInfo(i.Key, i.Value.IType);
+                        if(iinfo.Installed && iinfo.CurrentVersion >= i.Value.Version) 
+                            continue;
 
-                    UpdateFuncs.DoUpdate(i.Value, iinfo.InstallDirectory);
-                    statusmessagequeue.Enqueue(new stringcolor("Updated " + i.Value.Name + " to version " + i.Value.Version,System.Drawing.Color.Green));
+                        UpdateFuncs.DoUpdate(i.Value, iinfo.InstallDirectory);
+                        statusmessagequeue.Enqueue(new stringcolor("Updated " + i.Value.Name + " to version " + i.Value.Version,System.Drawing.Color.Green));
+                    }
+                    catch (Exception ex)
+                    {
+                        statusmessagequeue.Enqueue(new stringcolor("Error: " + ex.ToString(), System.Drawing.Color.Red));
+                        needsomething = true;
+                    }
                 }
             }
 
@@ -149,9 +156,11 @@ namespace JalviLia
                         {
                             if (((int)theirkey.GetValue("CANCEL_" + i.Key.ToString(), 0)) == 1)
                             {
+                                theirkey.Close();
                                 statusmessagequeue.Enqueue(new stringcolor("Bundle plugin " + i.Value.Name + " is not installed. Rerun the bundle installer to get it.", System.Drawing.Color.Yellow));
                                 continue; //go to the next entry
                             }
+                            theirkey.Close();
                         }
 
                         //They don't have the thing and they haven't said no before, so ask 'em.

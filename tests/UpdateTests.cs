@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Threading;
@@ -61,12 +63,28 @@ namespace JalviLia.Tests
             return Registry.LocalMachine.CreateSubKey(FilterKey);
         }
 
-        //Runs the update with this list, answering a bundle plug-in box with answer; asked tells whether a box was shown.
-        static List<string> Run(string url, DialogResult answer, out bool asked)
+        static Thread StartUpdate(string url)
         {
             using (RegistryKey k = FilterSettings()) k.SetValue("UpdateListURL", url);
             Thread t = new Thread(() => typeof(ThreadedUpdate).GetMethod("UpdateThreadEntry", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
+            typeof(ThreadedUpdate).GetField("updatethread", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, t);
             t.Start();
+            return t;
+        }
+
+        static List<string> Lines()
+        {
+            List<string> lines = new List<string>();
+            stringcolor s;
+            while (queue.TryDequeue(out s, ""))
+                lines.Add(s.C.Name + ": " + s.S);
+            return lines;
+        }
+
+        //Runs the update with this list, answering a bundle plug-in box with answer; asked tells whether a box was shown.
+        static List<string> Run(string url, DialogResult answer, out bool asked)
+        {
+            Thread t = StartUpdate(url);
             asked = false;
             while (!t.Join(100))
             {
@@ -78,11 +96,7 @@ namespace JalviLia.Tests
                 }
                 catch (Exception) { }
             }
-            List<string> lines = new List<string>();
-            stringcolor s;
-            while (queue.TryDequeue(out s, ""))
-                lines.Add(s.C.Name + ": " + s.S);
-            return lines;
+            return Lines();
         }
 
         static List<string> Run(string url)
@@ -154,13 +168,32 @@ namespace JalviLia.Tests
         }
 
         [Fact]
-        public void UnreadableListGivesNoEntries()
+        public void UnreadableListOrFileIsReportedAndTheRunEnds()
         {
             string url = new Uri(Path.Combine(NewDir(), "missing.xml")).AbsoluteUri;
 
             List<string> lines = Run(url);
             Assert.StartsWith("Red: Could not read the update list: ", lines[1]);
             Assert.Equal("White: Read updatelist, 0 entries parsed.", lines[2]);
+
+            lines = Run(WriteList(NewDir(), Entry(VVS, "VVS", "Service", "1.1.0.0")));
+            Assert.StartsWith("Red: Error: System.Net.WebException", lines[3]);
+            Assert.Equal("White: Done.", lines[4]);
+        }
+
+        [Fact]
+        public void StopEndsAnUpdateThatIsWaiting()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            Thread t = StartUpdate("http://" + server.LocalEndpoint + "/list.xml");
+            while (!server.Pending()) Thread.Sleep(10);
+            Thread.Sleep(500);
+
+            ThreadedUpdate.Stop();
+            Assert.True(t.Join(5000));
+            server.Stop();
+            Lines();
         }
     }
 }
