@@ -193,7 +193,7 @@ namespace JalviLia.Tests
             ThreadedUpdate.Stop();
             Assert.True(t.Join(5000));
             server.Stop();
-            Lines();
+            Lines(); //empties the queue of the aborted run's lines for the next test
         }
     }
 }
