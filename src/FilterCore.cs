@@ -39,16 +39,16 @@ namespace JalviLia
 
                 //With this flag, we can say "I want to delay loading until this is called"
                 Type coretype = CoreManager.Current.GetType();
-                MethodInfo miDecrementAssemblyPreloadLockCounter = null;
+                MethodInfo miIncrementAssemblyPreloadLockCounter = null;
                 try
                 {
-                    miDecrementAssemblyPreloadLockCounter = coretype.GetMethod("IncrementAssemblyPreloadLockCounter", new Type[0]);
+                    miIncrementAssemblyPreloadLockCounter = coretype.GetMethod("IncrementAssemblyPreloadLockCounter", new Type[0]);
                 }
                 catch { }
-                if (miDecrementAssemblyPreloadLockCounter != null)
+                if (miIncrementAssemblyPreloadLockCounter != null)
                 {
                     Debug.Print("VAUF: Incrementing preload lock counter.");
-                    miDecrementAssemblyPreloadLockCounter.Invoke(CoreManager.Current, null);
+                    miIncrementAssemblyPreloadLockCounter.Invoke(CoreManager.Current, null);
                 }
 
             }
