@@ -154,7 +154,7 @@ namespace JalviLia {
                             break;
                         SizeF newsize = gfx.MeasureString(text[pos], fnt, TRWidth(textr));
                         using (SolidBrush br = new SolidBrush(text[pos].C)) {
-                            gfx.DrawString(text[pos], fnt, br, new RectangleF(0, curh - (float)newsize.Height, TRWidth(textr), newsize.Height));
+                            gfx.DrawString(text[pos], fnt, br, new RectangleF(0, curh - newsize.Height, TRWidth(textr), newsize.Height));
                         }
                         ++pos;
                         curh -= (int)newsize.Height;
@@ -214,8 +214,7 @@ namespace JalviLia {
             try {
                 Marshal.Copy(img, 0, buff, imageSize);
                 if (buff != IntPtr.Zero) {
-                    tagRECT r = destinationRegion;
-                    h.DrawImage(buff.ToInt32(), imageSize, ref r, key.ToArgb());
+                    h.DrawImage(buff.ToInt32(), imageSize, ref destinationRegion, key.ToArgb());
                 }
             } finally {
                 Marshal.FreeCoTaskMem(buff);

@@ -90,7 +90,7 @@ namespace JalviLia
 
             DisplayBox.Start();
             ThreadedUpdate.Start(hwnd);
-            DisplayBox.AddText((stringcolor)("JalviLia v." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString()));
+            DisplayBox.AddText("JalviLia v." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
         }
 
         static internal void Unload()
